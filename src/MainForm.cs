@@ -12,7 +12,7 @@ using System.Linq;
 using VelnoRia.SaveSync;
 
 public class MainForm : Form {
- const string Server="https://saves.example/shared-saves/";
+ static readonly string Server=Environment.GetEnvironmentVariable("VELNORIA_SAVESYNC_SERVER")??"https://saves.example/shared-saves/";
  readonly StateFile state;readonly Api api;readonly Coordinator engine;
  readonly Label status=new Label(),identity=new Label();readonly ComboBox worlds=new ComboBox();
  readonly Button host=new Button(),pair=new Button(),resume=new Button(),cancel=new Button(),upload=new Button();
@@ -93,7 +93,7 @@ public class MainForm : Form {
  /// The refreshBusy guard stops overlapping refreshes from the heartbeat, the button and startup.
  /// The previous selection is kept by id, otherwise the first world is selected.
  /// </summary>
- async Task RefreshWorlds(){if(refreshBusy||state.Value.Token==null)return;refreshBusy=true;try{var me=await api.Request("api/me");identity.Text="Gekoppeld als "+Json.Str(me,"name");var data=await api.Request("api/worlds");var old=worlds.SelectedItem as WorldItem;worlds.Items.Clear();foreach(var w in Json.List(data,"worlds")){var item=new WorldItem{Id=Json.Str(w,"id"),Name=Json.Str(w,"name"),Version=Json.Num(w,"version")};worlds.Items.Add(item);if(old!=null&&old.Id==item.Id)worlds.SelectedItem=item;}if(worlds.SelectedIndex<0&&worlds.Items.Count>0)worlds.SelectedIndex=0;}finally{refreshBusy=false;}}
+ async Task RefreshWorlds(){if(refreshBusy||state.Value.Token==null)return;refreshBusy=true;try{var me=await api.Request("api/me");identity.Text="Gekoppeld als "+Json.Str(me,"name");var data=await api.Request("api/worlds");var old=worlds.SelectedItem as WorldItem;worlds.Items.Clear();foreach(Dictionary<string,object> w in Json.List(data,"worlds")){var item=new WorldItem{Id=Json.Str(w,"id"),Name=Json.Str(w,"name"),Version=Json.Num(w,"version")};worlds.Items.Add(item);if(old!=null&&old.Id==item.Id)worlds.SelectedItem=item;}if(worlds.SelectedIndex<0&&worlds.Items.Count>0)worlds.SelectedIndex=0;}finally{refreshBusy=false;}}
  /// <summary>
  /// A stored path per world id is reused without asking again. The suggested file name has
  /// characters that Windows forbids replaced by underscores. OverwritePrompt is off because picking
