@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -89,21 +88,28 @@ public class Setup : IDisposable
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition()) { if (DateTime.UtcNow > end) throw new TimeoutException("Not reached in " + seconds + " s"); await Task.Delay(100); }
     }
+    static SynchronizationContext ui;
     /// <summary>
-    /// Runs the program's main window on its own UI thread, as Application.Run does, hands it to the
-    /// test once shown and ends the thread afterwards.
+    /// Shows the program's main window on the one UI thread that all window tests share (Mono's
+    /// Windows Forms keeps one), hands it to the test once shown and closes it afterwards, with its
+    /// timers, which the program ends with its process.
     /// </summary>
-    public void Window(string requested, bool hidden, Func<MainForm, Task> body)
+    public async Task Window(string requested, bool hidden, Func<MainForm, Task> body)
     {
-        Exception failure = null;
-        var thread = new Thread(() =>
+        if (ui == null)
+        {
+            var ready = new ManualResetEvent(false);
+            var thread = new Thread(() => { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); ui = SynchronizationContext.Current; ready.Set(); Application.Run(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start(); ready.WaitOne();
+        }
+        var done = new TaskCompletionSource<bool>();
+        ui.Post(delegate
         {
             var form = new MainForm(requested, hidden, Path.Combine(Root, "client"));
-            form.Shown += async delegate { try { await body(form); } catch (Exception error) { failure = error; } finally { if (!form.IsDisposed) { typeof(MainForm).GetField("allowExit", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true); form.Close(); } } };
-            Application.Run(form);
-        });
-        thread.SetApartmentState(ApartmentState.STA); thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "the window did not end");
-        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+            form.Shown += async delegate { try { await Task.Yield(); await body(form); done.SetResult(true); } catch (Exception error) { done.SetException(error); } finally { Get<System.Windows.Forms.Timer>(form, "timer").Stop(); Get<System.Windows.Forms.Timer>(form, "heartbeat").Stop(); if (!form.IsDisposed) { typeof(MainForm).GetField("allowExit", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true); form.Close(); } } };
+            form.Show();
+        }, null);
+        Assert.True(await Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromMinutes(1))) == done.Task, "the window test did not end");
+        await done.Task;
     }
 }
