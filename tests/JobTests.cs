@@ -214,6 +214,7 @@ public class JobTests
         using (var setup = new Setup())
         {
             await setup.Paired();
+            Directory.CreateDirectory(Program.Root);
             await setup.Window(null, true, async form =>
             {
                 await Setup.Until(() => !form.Visible);
