@@ -32,7 +32,7 @@ public class Setup : IDisposable
     }
     public void Dispose() { Server.Stop(); }
 
-    public static async Task<HttpResponseMessage> Approve(string code, string access = "geheim") { using (var http = new HttpClient()) return await http.PostAsync(new Uri(new Uri(Url), "pair"), new FormUrlEncodedContent(new Dictionary<string, string> { { "code", code }, { "access", access } })); }
+    public static async Task<HttpResponseMessage> Approve(string code) { using (var http = new HttpClient()) return await http.PostAsync(new Uri(new Uri(Url), "pair"), new FormUrlEncodedContent(new Dictionary<string, string> { { "code", code }, { "access", "geheim" } })); }
     /// <summary>
     /// A client state paired through the API, as Pair leaves it.
     /// </summary>

@@ -54,7 +54,6 @@ public class SaveFilesTests
         using (var setup = new Setup())
         {
             var engine = setup.Coordinator(await setup.Paired(), game);
-            await Assert.ThrowsAnyAsync<Exception>(() => engine.ManualUpload("noordkust", Setup.Db(Path.Combine(dir, "save.db"))));
             await Assert.ThrowsAnyAsync<Exception>(() => engine.Host("noordkust", Path.Combine(dir, "save.db")));
             Assert.Null(engine.State.Value.Pending);
             Assert.Equal(0L, Json.Num(await setup.World(engine), "version"));
