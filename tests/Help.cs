@@ -53,14 +53,14 @@ public class Setup : IDisposable
     /// A paired client whose world already has a first save (uploaded as the program's Upload save
     /// does) and a local path for it.
     /// </summary>
-    public async Task<Coordinator> Hosting(string world = "noordkust", IGame game = null)
+    public async Task<Coordinator> Hosting(IGame game = null)
     {
         var engine = Coordinator(await Paired(), game ?? new FakeGame());
-        await engine.ManualUpload(world, Db(Path.Combine(Root, "first.db")));
-        engine.State.Value.Paths[world] = Path.Combine(Root, "Survival", world + ".db"); engine.State.Save();
+        await engine.ManualUpload("noordkust", Db(Path.Combine(Root, "first.db")));
+        engine.State.Value.Paths["noordkust"] = Path.Combine(Root, "Survival", "noordkust.db"); engine.State.Save();
         return engine;
     }
-    public async Task<Dictionary<string, object>> World(Coordinator engine, string world = "noordkust") { return await engine.Api.Request("api/worlds/" + world); }
+    public async Task<Dictionary<string, object>> World(Coordinator engine) { return await engine.Api.Request("api/worlds/noordkust"); }
 
     /// <summary>
     /// Makes or extends a Scrap Mechanic-like save with the sqlite3 command line.

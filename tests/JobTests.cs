@@ -91,7 +91,7 @@ public class JobTests
         using (var setup = new Setup())
         {
             Environment.SetEnvironmentVariable("SCRAPMECHANIC_SECONDS", "3");
-            var engine = await setup.Hosting(game: new SteamGame());
+            var engine = await setup.Hosting(new SteamGame());
             engine.State.Value.CloudConfirmed = true; engine.State.Save();
             string path = engine.State.Value.Paths["noordkust"];
             await setup.Window("noordkust", true, async form =>
@@ -116,7 +116,7 @@ public class JobTests
         using (var setup = new Setup())
         {
             var game = new FakeGame();
-            var engine = await setup.Hosting(game: game);
+            var engine = await setup.Hosting(game);
             string path = engine.State.Value.Paths["noordkust"];
             await engine.Host("noordkust", path);
             await engine.Tick();

@@ -164,7 +164,7 @@ namespace VelnoRia.SaveSync.Stubs
         }
         object Chunks(string client, string[] path, HttpListenerRequest request, byte[] body)
         {
-            Upload upload; if (path.Length < 4 || !uploads.TryGetValue(path[2], out upload) || upload.Client != client || upload.Id != path[2]) throw new Refused(404, "Onbekende upload.");
+            Upload upload; if (path.Length < 4 || !uploads.TryGetValue(path[2], out upload) || upload.Client != client || upload.Id != path[2] || (path[3] != "chunks" && path[3] != "commit")) throw new Refused(404, "Onbekende upload.");
             string folder = Path.Combine(Data, "uploads", upload.Id);
             int count = (int)((upload.Size + ChunkSize - 1) / ChunkSize);
             if (path[3] == "chunks")
