@@ -36,15 +36,15 @@ public class Setup : IDisposable
     /// <summary>
     /// A client state paired through the API, as Pair leaves it.
     /// </summary>
-    public async Task<StateFile> Paired(string folder = "client")
+    public async Task<StateFile> Paired()
     {
-        var state = new StateFile(Path.Combine(Root, folder));
+        var state = new StateFile(Path.Combine(Root, "client"));
         using (var api = new Api(Url))
         {
-            var start = await api.Request("api/pair/start", new { deviceName = folder });
+            var start = await api.Request("api/pair/start", new { deviceName = "Testpc" });
             (await Approve(Json.Str(start, "code"))).EnsureSuccessStatusCode();
             var poll = await api.Request("api/pair/poll", new { id = Json.Str(start, "id"), secret = Json.Str(start, "secret"), ack = true });
-            state.Value.Token = Json.Str(poll, "token"); state.Value.ClientId = Json.Str(poll, "clientId"); state.Value.Label = folder; state.Save();
+            state.Value.Token = Json.Str(poll, "token"); state.Value.ClientId = Json.Str(poll, "clientId"); state.Value.Label = "Testpc"; state.Save();
         }
         return state;
     }
