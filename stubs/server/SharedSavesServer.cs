@@ -63,7 +63,7 @@ namespace VelnoRia.SaveSync.Stubs
         /// <summary>
         /// A lease that has had no heartbeat for the lease time lapses here and frees the lock.
         /// </summary>
-        bool Live(World w) { if (w.Lease != null && DateTime.UtcNow - w.Beat >= leaseTime) { w.Lease = w.LockClient = w.LockLabel = null; Save(); } return w.Lease != null; }
+        bool Live(World w) { if (w.Lease != null && DateTime.UtcNow - w.Beat >= leaseTime) { Free(w); Save(); } return w.Lease != null; }
         object Describe(World w) { return new Dictionary<string, object> { { "id", w.Id }, { "name", w.Name }, { "version", w.Version }, { "latest", w.Hash == null ? null : new { hash = w.Hash, size = w.Size } }, { "lock", Live(w) ? new { clientId = w.LockClient, label = w.LockLabel } : null } }; }
         void Free(World w) { w.Lease = w.LockClient = w.LockLabel = null; }
 
@@ -87,7 +87,7 @@ namespace VelnoRia.SaveSync.Stubs
             }
             catch (Refused refused) { status = refused.Status; reply = new { error = refused.Message }; }
             catch (Exception error) { status = 400; reply = new { error = "Ongeldig verzoek: " + error.Message }; }
-            if (html != null && status == 200) Send(context.Response, status, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(html));
+            if (html != null) Send(context.Response, status, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(html));
             else Send(context.Response, status, "application/json", Encoding.UTF8.GetBytes(json.Serialize(reply)));
         }
         static void Send(HttpListenerResponse response, int status, string type, byte[] bytes) { response.StatusCode = status; response.ContentType = type; response.ContentLength64 = bytes.Length; response.OutputStream.Write(bytes, 0, bytes.Length); response.Close(); }
