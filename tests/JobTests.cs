@@ -160,6 +160,10 @@ public class JobTests
             await Assert.ThrowsAnyAsync<Exception>(() => engine.Host("noordkust", Path.Combine(blocked, "noordkust.db")));
             Assert.Equal("downloaded", engine.State.Value.Pending.Stage);
             File.Delete(blocked);
+            engine.Game.Launch();
+            await Assert.ThrowsAnyAsync<Exception>(() => engine.Resume());
+            Assert.Equal("downloaded", engine.State.Value.Pending.Stage);
+            ((FakeGame)engine.Game).Running = false;
             await engine.Resume();
             Assert.Equal("launchRequested", engine.State.Value.Pending.Stage);
             Assert.True(engine.Game.Running);

@@ -75,9 +75,10 @@ public class Coordinator
     public async Task Resume() {
         if (Busy || State.Value.Pending==null) return; Busy=true;
         try {
-            // A running game is simply followed again; only acquired or downloaded stages redo
-            // preparation, and every later stage goes to completion.
-            var p=State.Value.Pending; if (Game.Running) { p.Stage="playing"; p.SawGame=true; State.Save(); Say("Lopende game opnieuw gevolgd."); return; }
+            // A running game is simply followed again once the save is installed; acquired or
+            // downloaded stages redo preparation, which refuses while the game runs, and every later
+            // stage goes to completion.
+            var p=State.Value.Pending; if (Game.Running && p.Stage!="acquired" && p.Stage!="downloaded") { p.Stage="playing"; p.SawGame=true; State.Save(); Say("Lopende game opnieuw gevolgd."); return; }
             if (p.Stage=="acquired" || p.Stage=="downloaded") await Prepare(p); else await Complete(p);
         } finally { Busy=false; }
     }
