@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using System.IO;
 using System.Threading.Tasks;
-using System.Security.Cryptography;
-using System.Runtime.InteropServices;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Web.Script.Serialization;
 using System.Linq;
 
 namespace VelnoRia.SaveSync {
