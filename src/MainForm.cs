@@ -23,7 +23,7 @@ public class MainForm : Form {
   Text="VelnoRia SaveSync";Width=660;Height=540;MinimumSize=new Size(540,480);BackColor=Color.FromArgb(16,24,36);ForeColor=Color.FromArgb(244,235,221);Font=new Font("Segoe UI",10);StartPosition=FormStartPosition.CenterScreen;
   var root=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24),ColumnCount=1,RowCount=9};
   // Row 7, the status row, takes all remaining height. The other rows size to their content.
-  for(int i=0;i<9;i++)root.RowStyles.Add(new RowStyle(i==7?SizeType.Percent:SizeType.AutoSize,i==7?100:0));
+  for(int i=0;i<root.RowCount;i++)root.RowStyles.Add(new RowStyle(i==7?SizeType.Percent:SizeType.AutoSize,i==7?100:0));
   Controls.Add(root);
   root.Controls.Add(new Label{Text="VELNORIA · SAVESYNC",AutoSize=true,ForeColor=Color.FromArgb(216,163,77),Font=new Font("Segoe UI",15,FontStyle.Bold)});
   identity.AutoSize=true;identity.Text="Koppel deze pc met je bestaande VelnoRia-account.";root.Controls.Add(identity);
