@@ -52,7 +52,7 @@ public class MainForm : Form {
   // Runs every 2 s but skips while the coordinator is busy, so ticks never overlap a running host
   // or sync step. The request files are deleted before acting, so each request is handled once. A
   // host id is used only if it is 1 to 80 letters, digits or dashes; anything else is dropped.
-  timer.Interval=2000;timer.Tick+=async delegate{if(engine.Busy)return;await engine.Tick();UpdateButtons();string req=Path.Combine(Program.Root,"show-request.txt");if(File.Exists(req)){File.Delete(req);ShowWindow();}string host=Path.Combine(Program.Root,"host-request.txt");if(File.Exists(host)){string id=File.ReadAllText(host);File.Delete(host);if(Regex.IsMatch(id,"^[a-zA-Z0-9-]{1,80}$")){requested=id;await OpenRequested();}}};timer.Start();
+  timer.Interval=2000;timer.Tick+=async delegate{if(engine.Busy)return;await engine.Tick();UpdateButtons();string showRequest=Path.Combine(Program.Root,"show-request.txt");if(File.Exists(showRequest)){File.Delete(showRequest);ShowWindow();}string hostRequest=Path.Combine(Program.Root,"host-request.txt");if(File.Exists(hostRequest)){string id=File.ReadAllText(hostRequest);File.Delete(hostRequest);if(Regex.IsMatch(id,"^[a-zA-Z0-9-]{1,80}$")){requested=id;await OpenRequested();}}};timer.Start();
   // Every 30 s a heartbeat is sent. The world list is refreshed only when no session is pending
   // and nothing is busy.
   heartbeat.Interval=30000;heartbeat.Tick+=async delegate{await engine.Heartbeat();if(state.Value.Pending==null&&!engine.Busy)await Safe(async()=>await RefreshWorlds());};heartbeat.Start();
