@@ -59,7 +59,7 @@ public class Coordinator
         // A running game resets the absence timer; installed or launchRequested moves to playing
         // once, so later ticks do not save again.
         if (Game.Running) { absentSince=DateTime.MinValue; if (p.Stage=="installed" || p.Stage=="launchRequested") { p.Stage="playing"; p.SawGame=true; State.Save(); Say("Scrap Mechanic draait. Deze wereld is voor jou gereserveerd."); } return; }
-        if ((p.Stage!="playing" && p.Stage!="uploadPrepared")) return;
+        if (p.Stage!="playing" && p.Stage!="uploadPrepared") return;
         // The first tick without the game only starts the timer; completion waits until it has
         // been absent for at least 5 seconds, which tolerates brief gaps in detection.
         if (absentSince==DateTime.MinValue) { absentSince=DateTime.UtcNow; return; }
@@ -126,7 +126,7 @@ public class Coordinator
     /// upload session for the same operation; a session that already carries a result is returned
     /// without sending chunks.
     /// </summary>
-    private async Task<Dictionary<string,object>> Upload(Pending p,string mode) { string op=mode=="conflict"?p.Operation+"-conflict":p.Operation; var session=await Api.Request("api/worlds/"+p.World+"/uploads",new{operation=op,baseVersion=p.BaseVersion,hash=p.UploadHash,size=p.UploadSize,lease=p.Lease,mode=mode}); if (session["result"]!=null) return Json.Obj(session,"result"); string id=Json.Str(session,"id"); int chunk=(int)Json.Num(session,"chunkSize"); var have=new HashSet<int>(((IEnumerable<object>)Json.List(session,"received")).Select(Convert.ToInt32));
+    private async Task<Dictionary<string,object>> Upload(Pending p,string mode) { string op=mode=="conflict"?p.Operation+"-conflict":p.Operation; var session=await Api.Request("api/worlds/"+p.World+"/uploads",new{operation=op,baseVersion=p.BaseVersion,hash=p.UploadHash,size=p.UploadSize,lease=p.Lease,mode=mode}); if (session["result"]!=null) return Json.Obj(session,"result"); string id=Json.Str(session,"id"); int chunk=(int)Json.Num(session,"chunkSize"); var have=new HashSet<int>(Json.List(session,"received").Select(Convert.ToInt32));
         // Chunk count rounds up, e.g. size 10,000,001 with chunk 5,000,000 gives 3 chunks, the
         // last holding 1 byte; chunks listed as received are skipped so an interrupted upload
         // resumes.
